@@ -56,7 +56,7 @@ namespace SyneRen
         private Label statusLabel;
         private WebClient webClient;
         
-        private string updaterUrl = "https://updates.emberfall.example/updater.php";
+        private string updaterUrl = Environment.GetEnvironmentVariable("SYNEREN_UPDATER_URL") ?? "https://updates.emberfall.example/updater.php";
         private string targetExe = "fantasy.exe";
 
         [STAThread]
@@ -165,7 +165,7 @@ namespace SyneRen
                 int checkedCount = 0;
                 foreach (var file in filesDict)
                 {
-                    string localPath = file.Key.ToString().Replace("/", "\\");
+                    string localPath = file.Key.ToString().Replace('/', Path.DirectorySeparatorChar);
                     string expectedCrc = file.Value.ToString();
 
                     if (!IsInsideBaseFolder(localPath))
@@ -206,7 +206,7 @@ namespace SyneRen
                         var fileInfo = filesToDownload[i];
                         string relativePath = fileInfo.Key;
                         string fileUrl = baseUrl + relativePath;
-                        string localPath = relativePath.Replace("/", "\\");
+                        string localPath = relativePath.Replace('/', Path.DirectorySeparatorChar);
                         
                         string dir = Path.GetDirectoryName(localPath);
                         if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
@@ -243,7 +243,7 @@ namespace SyneRen
                 
                 if (File.Exists(targetExe))
                 {
-                    ProcessStartInfo psi = new ProcessStartInfo(targetExe);
+                    ProcessStartInfo psi = new ProcessStartInfo(Path.GetFullPath(targetExe));
                     psi.EnvironmentVariables["SYNEREN"] = "1";
                     psi.UseShellExecute = false;
                     Process.Start(psi);
