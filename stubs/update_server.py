@@ -6,7 +6,7 @@ import functools, http.server, json, os, sys, zlib
 
 class Handler(http.server.SimpleHTTPRequestHandler):
     def do_GET(self):
-        if self.path.split('?')[0] != '/updater.php':
+        if self.path != '/updater.php':
             return super().do_GET()
         files = {}
         for root, _, names in os.walk(self.directory):
