@@ -235,6 +235,11 @@ namespace SyneRen
                         
                         webClient.DownloadProgressChanged -= progressHandler;
                         webClient.DownloadFileCompleted -= completedHandler;
+
+                        if (crc.ComputeChecksum(localPath) != fileInfo.Value)
+                        {
+                            throw new InvalidDataException($"{relativePath} does not match its checksum.");
+                        }
                     }
                 }
 

@@ -101,3 +101,15 @@ def test_path_outside_folder_skipped_and_no_game_to_start(start, display, tmp_pa
     assert launcher.wait(timeout=60) == 0
     assert 'outside.txt' not in (tmp_path / 'server.log').read_text()
     assert not (tmp_path / 'outside.txt').exists()
+
+
+def test_download_not_matching_its_crc_is_reported_and_not_started(start, display, tmp_path):
+    port = free_port()
+    shutil.copy(GAME / 'fantasy.exe', tmp_path)
+    (tmp_path / 'updater.php').write_text('{"url": "http://127.0.0.1:%d/", "files": {"fantasy.exe": "00000000"}}' % port)
+    serve(start, ['-m', 'http.server', '-b', '127.0.0.1'], tmp_path, port)
+    launch(start, tmp_path / 'game', port)
+    xdotool(display, 'search', '--sync', '--name', '^Updater Error$')
+    xdotool(display, 'key', 'Return')
+    xdotool(display, 'search', '--sync', '--name', r'^Error updating\.$')
+    assert not (tmp_path / 'game/fantasy.log').exists()
