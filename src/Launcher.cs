@@ -165,7 +165,7 @@ namespace SyneRen
                 int checkedCount = 0;
                 foreach (var file in filesDict)
                 {
-                    string localPath = file.Key.ToString().Replace('/', Path.DirectorySeparatorChar);
+                    string localPath = file.Key.Replace('/', Path.DirectorySeparatorChar);
                     string expectedCrc = file.Value.ToString();
 
                     if (!IsInsideBaseFolder(localPath))
@@ -190,7 +190,7 @@ namespace SyneRen
 
                     if (needsDownload)
                     {
-                        filesToDownload.Add(new KeyValuePair<string, string>(file.Key.ToString(), expectedCrc));
+                        filesToDownload.Add(new KeyValuePair<string, string>(file.Key, expectedCrc));
                     }
                     
                     checkedCount++;
