@@ -53,7 +53,12 @@ def serve(start, args, folder, port):
 
 
 def xdotool(display, *args):
-    return subprocess.run(['xdotool'] + list(args), env=dict(os.environ, DISPLAY=display), check=True, timeout=60, stdout=subprocess.DEVNULL)
+    # A window that closes while xdotool walks the tree ends it with BadWindow: try again.
+    for _ in range(20):
+        if subprocess.run(['xdotool'] + list(args), env=dict(os.environ, DISPLAY=display), timeout=60, stdout=subprocess.DEVNULL).returncode == 0:
+            return
+        time.sleep(0.1)
+    raise AssertionError('xdotool %s failed' % ' '.join(args))
 
 
 def launch(start, game, port):
